@@ -1,12 +1,8 @@
 /*
- * Contracts for keeping a user's default printer: a snapshot of name and legacy mode, a recovery
- * record, per-user read and restore, and enumeration and storage abstractions.
+ * Contracts for keeping a user's default printer: per-user read and restore, and enumeration and
+ * storage abstractions. The snapshot and recovery records they carry are in AgentState.cs.
  */
 namespace AlleRo.Agent;
-
-public readonly record struct UserPrinterDefault(string? Name, int? Legacy);
-
-public sealed record DefaultRecovery(int MachineVersion, string UserSid, string TargetHash, string? PreviousDevice, int? PreviousLegacy, DateTimeOffset ObservedAt);
 
 public interface IUserPrinterDefaults : IDisposable {
     string Sid { get; }

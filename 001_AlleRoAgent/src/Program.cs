@@ -26,6 +26,8 @@ namespace AlleRo.Agent;
 public static class Program
 {
     public const string Version="0.1.0-pilot.21";
+    // The control-plane origin that install and Intune enrollment use when none is given.
+    public const string DefaultServer="https://www.allero.example/";
     public static async Task<int> Main(string[] args)
     {
         // Computed before the try so the finally pauses only for an interactive run with no
@@ -105,7 +107,7 @@ public static class Program
         var managed=ManagedIntune.Read();if(managed!=null){if(!alreadyEnrolled)throw new AgentFault("INTUNE_APPROVAL_REQUIRED");ManagedIntune.CheckScope(managed,managed.DeploymentId);}
         // A trailing --server with no value falls back to the default origin, which still passes
         // through Wire.Server.
-        int at=Array.IndexOf(args,"--server");Uri server=Wire.Server(at>=0&&at+1<args.Length?args[at+1]:"https://www.allero.example/");
+        int at=Array.IndexOf(args,"--server");Uri server=Wire.Server(at>=0&&at+1<args.Length?args[at+1]:DefaultServer);
         Storage.SecureDirectory(Storage.Root);
         await WindowsPrinter.Execute(new{action="diagnose"});
         if(!alreadyEnrolled){
