@@ -2,7 +2,8 @@
 # such records. It defines only; Manufacturer.ps1, joined after it, acts.
 
 # The catalog that the INF's [Version] section names (CatalogFile.NTamd64, else CatalogFile), as a
-# plain file name beside the INF.
+# plain file name beside the INF. A relative INF path is taken from the working directory, as
+# DriverTrust takes it.
 function Get-AlleRoCatalogPath([string]$InfPath) {
     $section = ''; $plain = $null; $amd64 = $null
     foreach ($raw in [IO.File]::ReadAllLines($InfPath)) {
@@ -14,7 +15,7 @@ function Get-AlleRoCatalogPath([string]$InfPath) {
     $name = $plain
     if ($amd64) { $name = $amd64 }
     if (-not $name -or $name -match '[\\/:]' -or $name -in '.', '..') { Stop-AlleRo 'DRIVER_SIGNATURE_INVALID' }
-    Join-Path (Split-Path -Parent $InfPath) $name
+    Join-Path (Split-Path -Parent ([IO.Path]::GetFullPath($InfPath))) $name
 }
 
 function Get-AlleRoHash([string]$Path) { (Get-FileHash -LiteralPath $Path -Algorithm SHA256).Hash.ToLowerInvariant() }

@@ -12,8 +12,8 @@ Invoke-AlleRo {
         'driver-check' {
             $installed = Get-AlleRoDriverReference $P.driver.driverName
             if (-not $installed) { $AlleRoResult.code = 'DRIVER_ABSENT'; break }
+            # Every outcome is an answer: the agent decides what a mismatch means.
             $AlleRoResult.code = Compare-AlleRoDriver $installed $P.driver
-            if ($AlleRoResult.code -ne 'DRIVER_STAGED') { Stop-AlleRo $AlleRoResult.code }
         }
         'driver-stage' {
             $catalog = Get-AlleRoCatalogPath $P.infPath

@@ -41,8 +41,11 @@ try {
 }
 catch {
     $failure = [ordered]@{ ok = $false; code = $code }
-    # Windows' own error code, when the rename itself failed.
-    if ($code -eq 'RENAME_FAILED' -and $_.Exception.HResult) { $failure.nativeCode = [uint32]([long]$_.Exception.HResult -band 0xFFFFFFFFL) }
+    # Windows' own error code, when the rename itself failed: the CIM error's error_Code, as
+    # Invoke-AlleRo takes it, and no HResult of the .NET runtime itself (facility 0x13).
+    $exception = $_.Exception; $native = $exception.HResult
+    if ($exception.PSObject.Properties['ErrorData'] -and $exception.ErrorData -and $exception.ErrorData.CimInstanceProperties['error_Code']) { $native = $exception.ErrorData.CimInstanceProperties['error_Code'].Value }
+    if ($code -eq 'RENAME_FAILED' -and $native -and ([long]$native -band 0xFFFF0000L) -ne 0x80130000L) { $failure.nativeCode = [uint32]([long]$native -band 0xFFFFFFFFL) }
     Write-RenameJson $failure
     exit 1
 }
