@@ -224,7 +224,8 @@ public sealed class SetupWindow : Form
         intro.Text = enrolled ? "This PC is enrolled. Update the agent, sync its approved plans, or open a managed printer’s controls."
             : staged ? "AlleRo is staged by Intune. Your technician will approve this PC in the workspace."
             : "Connect this Windows PC to the client and site selected by your MSP. Paste the enrollment code supplied by your MSP.";
-        fields.Visible = !enrolled && !staged && !uninstallMode; install.Text = enrolled ? "Update / repair agent" : staged ? "Waiting for approval" : "Install and connect";
+        // Uninstall mode keeps the removal label that the constructor gave the install button.
+        fields.Visible = !enrolled && !staged && !uninstallMode; if (!uninstallMode) install.Text = enrolled ? "Update / repair agent" : staged ? "Waiting for approval" : "Install and connect";
         install.Enabled = !uninstallMode && !staged; sync.Enabled = !uninstallMode && enrolled && File.Exists(SetupEngine.InstalledAgent);
         // Restore starts disabled and is enabled below only when the checkpoint is committed and
         // VerifyIdentity returns; any exception in that block leaves it disabled.
