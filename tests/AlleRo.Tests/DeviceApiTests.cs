@@ -34,7 +34,8 @@ public class DeviceApiTests
         Assert.Equal((HttpMethod.Post, "https://cloud.example/api/agent/v1/report"), (request.Method, request.RequestUri!.ToString()));
         string Header(string name) => request.Headers.GetValues(name).Single();
         Assert.Equal("device-1", Header("X-QS-Device"));
-        var canonical = Wire.Canonical("POST", "/api/agent/v1/report", Header("X-QS-Timestamp"), Header("X-QS-Nonce"), recorder.Body);
+        // Rebuilt as the server does: method, path, timestamp, nonce and the body's SHA-256.
+        var canonical = "POST\n/api/agent/v1/report\n" + Header("X-QS-Timestamp") + "\n" + Header("X-QS-Nonce") + "\n" + Convert.ToHexStringLower(SHA256.HashData(recorder.Body));
         Assert.True(key.VerifyData(Encoding.UTF8.GetBytes(canonical), Convert.FromBase64String(Header("X-QS-Signature")), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
 
         var refused = new DeviceApi(new HttpClient(new Recorder(HttpStatusCode.Unauthorized, "")), new Uri("https://cloud.example/"), key);

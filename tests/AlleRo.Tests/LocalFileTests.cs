@@ -30,6 +30,7 @@ public sealed class LocalFileTests : IDisposable
         Assert.Equal("restored", updates.Read()!.Phase);
 
         updates.Prepare(staged, "0.1.0-pilot.20", "0.1.0-pilot.21");
+        Assert.Equal("NO_ROLLBACK_AVAILABLE", Assert.Throws<AgentFault>(() => updates.Restore(true)).Code);
         File.WriteAllText(config, "{\"deviceId\":\"other\"}");
         Assert.Equal("ENROLLMENT_CHANGED", Assert.Throws<AgentFault>(updates.Commit).Code);
     }
@@ -52,11 +53,16 @@ public sealed class LocalFileTests : IDisposable
         var good = Package("vendor/x64/sub/extra.txt");
         var path = DriverPackages.Extract(Source(good), good, root);
         Assert.Equal(Path.Combine(root, "driver", "laser.inf"), path);
-        Assert.False(File.Exists(Path.Combine(root, "driver", "readme.txt")));
-        Assert.True(File.Exists(Path.Combine(root, "driver", "sub", "extra.txt")));
+        Assert.Equal(["laser.cat", "laser.inf", Path.Combine("sub", "extra.txt")],
+            Directory.GetFiles(Path.Combine(root, "driver"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Path.Combine(root, "driver"), f)).Order(StringComparer.Ordinal));
 
-        var climbing = Package("vendor/x64/../../escape.txt");
-        Assert.Equal("DRIVER_PACKAGE_INVALID", Assert.Throws<AgentFault>(() => DriverPackages.Extract(Source(climbing), climbing, Path.Combine(root, "second"))).Code);
+        // Each entry is stopped by one guard alone: a segment that ends in a dot, and a rooted name
+        // (here inside this test's folder) that lands outside the driver folder.
+        foreach (var escaping in new[] { "vendor/x64/sub./extra.txt", "vendor/x64/" + Path.Combine(root, "escaped.txt") })
+        {
+            var bad = Package(escaping);
+            Assert.Equal("DRIVER_PACKAGE_INVALID", Assert.Throws<AgentFault>(() => DriverPackages.Extract(Source(bad), bad, Path.Combine(root, "second"))).Code);
+        }
         Assert.Equal("DRIVER_DOWNLOAD_MISMATCH", Assert.Throws<AgentFault>(() => DriverPackages.Extract(Source(good) with { Sha256 = new string('0', 64) }, good, Path.Combine(root, "third"))).Code);
     }
 }

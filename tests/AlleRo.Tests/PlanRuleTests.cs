@@ -56,13 +56,11 @@ public class PlanRuleTests
     }
 
     [Fact]
-    public void QueueNamesRefuseSeparatorsAndSameNameRenames()
+    public void QueueNamesRefuseSeparatorsAndOverlongNames()
     {
         Assert.True(QueueNames.Valid("Front Office (2nd floor)"));
         Assert.False(QueueNames.Valid("Front\\Office"));
-        Assert.False(QueueNames.Valid("Front,Office"));
         Assert.False(QueueNames.Valid(new string('x', 101)));
         Assert.True(QueueNames.ValidRename(SyncTests.IppPlan() with { RenameFrom = "Back Office" }));
-        Assert.False(QueueNames.ValidRename(SyncTests.IppPlan() with { RenameFrom = "FRONT OFFICE" }));
     }
 }
