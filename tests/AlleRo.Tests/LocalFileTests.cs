@@ -51,10 +51,10 @@ public sealed class LocalFileTests : IDisposable
             SyncTests.Driver with { InfSha256 = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(inf))) });
 
         var good = Package("vendor/x64/sub/extra.txt");
-        var path = DriverPackages.Extract(Source(good), good, root);
-        Assert.Equal(Path.Combine(root, "driver", "laser.inf"), path);
+        var (path, driver) = (DriverPackages.Extract(Source(good), good, root), Path.Combine(root, "driver"));
+        Assert.Equal(Path.Combine(driver, "laser.inf"), path);
         Assert.Equal(["laser.cat", "laser.inf", Path.Combine("sub", "extra.txt")],
-            Directory.GetFiles(Path.Combine(root, "driver"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Path.Combine(root, "driver"), f)).Order(StringComparer.Ordinal));
+            Directory.GetFiles(driver, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(driver, f)).Order(StringComparer.Ordinal));
 
         // Each entry is stopped by one guard alone: a segment that ends in a dot, and a rooted name
         // (here inside this test's folder) that lands outside the driver folder.
