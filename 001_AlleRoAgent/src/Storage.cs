@@ -114,7 +114,8 @@ public static class Storage
 			    ? new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)
 			    : new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None);
 		}
-		catch (IOException)
+		// A missing lock file or folder is no busy lease, so only other IO failures become SETUP_BUSY.
+		catch (IOException caught) when (caught is not FileNotFoundException and not DirectoryNotFoundException)
 		{
 			throw new AgentFault("SETUP_BUSY");
 		}
