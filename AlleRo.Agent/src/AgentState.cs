@@ -35,7 +35,7 @@ public static class AgentHealth
     public static HealthSnapshot Snapshot(SyncSummary summary, string code, string source)
     {
         // A null summary reports zero for all three counts.
-        return new("0.1.0-pilot.21", Environment.OSVersion.Version.ToString(), source,
+        return new(Program.Version, Environment.OSVersion.Version.ToString(), source,
             Service("AlleRoAgent"), Service("Spooler"), SafeCode(code), summary?.Installed ?? 0, summary?.Blocked ?? 0, summary?.Failed ?? 0, UserRuleState());
     }
     public static string UserRuleState()

@@ -52,18 +52,18 @@ public static class UserQueueAccess {
     /// "none" context with no IDs.
     /// </summary>
     public static DirectoryContext Context() {
-        if (!OperatingSystem.IsWindows()) return new(1, "0.1.0-pilot.21", "none", null, null);
+        if (!OperatingSystem.IsWindows()) return new(1, Program.Version, "none", null, null);
         var ptr = nint.Zero;
         try {
-            if (NetGetAadJoinInformation(null, out ptr) != 0 || ptr == 0) return new(1, "0.1.0-pilot.21", "none", null, null);
+            if (NetGetAadJoinInformation(null, out ptr) != 0 || ptr == 0) return new(1, Program.Version, "none", null, null);
             var info = Marshal.PtrToStructure<JoinInfo>(ptr);
-            if (info.JoinType != 1 || !Guid.TryParse(Marshal.PtrToStringUni(info.TenantId), out Guid tenant) || tenant == Guid.Empty || !Guid.TryParse(Marshal.PtrToStringUni(info.DeviceId), out Guid device) || device == Guid.Empty) return new(1, "0.1.0-pilot.21", "none", null, null);
+            if (info.JoinType != 1 || !Guid.TryParse(Marshal.PtrToStringUni(info.TenantId), out Guid tenant) || tenant == Guid.Empty || !Guid.TryParse(Marshal.PtrToStringUni(info.DeviceId), out Guid device) || device == Guid.Empty) return new(1, Program.Version, "none", null, null);
             var local = nint.Zero; bool hybrid;
             // The device counts as hybrid only when the second join query succeeds and reports
             // status 3; that buffer is freed even when the query fails.
             try { hybrid = NetGetJoinInformation(null, out local, out int joinStatus) == 0 && joinStatus == 3; } finally { if (local != 0) NetApiBufferFree(local); }
-            return new(1, "0.1.0-pilot.21", hybrid ? "hybrid" : "device", tenant.ToString("D"), device.ToString("D"));
-        } catch { return new(1, "0.1.0-pilot.21", "none", null, null); } finally { if (ptr != 0) NetFreeAadJoinInformation(ptr); }
+            return new(1, Program.Version, hybrid ? "hybrid" : "device", tenant.ToString("D"), device.ToString("D"));
+        } catch { return new(1, Program.Version, "none", null, null); } finally { if (ptr != 0) NetFreeAadJoinInformation(ptr); }
     }
     /// <summary>
     /// Lists only queues that finished an install (revision above 0) and still have at least one

@@ -22,6 +22,6 @@ public static class WindowsPlatform {
     public static object Inventory() {
         Demand(); var v = Environment.OSVersion.Version;
         // Inventory always calls Demand first, so it never reports an unsupported host.
-        return new { version = "0.1.0-pilot.21", osBuild = v.ToString(), architecture = "x64", track = v.Build == 19045 ? "Windows 10 22H2 compatibility" : "Windows 11", code = "WINDOWS_PRINT_PREREQUISITES_OK", printRequestsMade = 0 };
+        return new { version = Program.Version, osBuild = v.ToString(), architecture = "x64", track = v.Build == 19045 ? "Windows 10 22H2 compatibility" : "Windows 11", code = "WINDOWS_PRINT_PREREQUISITES_OK", printRequestsMade = 0 };
     }
 }

@@ -19,7 +19,7 @@ internal static class SetupProgram {
     [STAThread]
     static int Main(string[] args) {
         if (args.Contains("--version")) {
-            Console.WriteLine("0.1.0-pilot.21");
+            Console.WriteLine(Program.Version);
             return 0;
         }
         var quiet = args.Contains("--quiet");

@@ -84,9 +84,9 @@ public static class SetupEngine { public const string RegistryPath=@"SOFTWARE\Mi
  /// Each call writes the embedded payload into a new stage-&lt;guid&gt; folder. FileMode.CreateNew
  /// fails rather than overwriting a file. The file stream is closed before the payload is run with
  /// "version". The payload is rejected with SETUP_PAYLOAD_INVALID unless it exits 0 and prints
- /// exactly 0.1.0-pilot.21.
+ /// exactly Program.Version.
  /// </summary>
- public static async Task<string> ExtractAsync(){Storage.SecureDirectory(Storage.Root);Storage.SecureDirectory(System.IO.Path.Combine(Storage.Root,"Runtime"));var setup=System.IO.Path.Combine(Storage.Root,"Setup");Storage.SecureDirectory(setup);var directory=System.IO.Path.Combine(setup,"stage-"+Guid.NewGuid().ToString("N"));Storage.SecureDirectory(directory);var path=System.IO.Path.Combine(directory,"AlleRo.Agent.exe");var payload=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AlleRo.Agent.Payload")??throw new AgentFault("SETUP_PAYLOAD_MISSING");await using(payload){await using var file=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);await payload.CopyToAsync(file);}var result=await RunAsync(path,"version");if(result.ExitCode!=0||result.Output.Trim()!="0.1.0-pilot.21")throw new AgentFault("SETUP_PAYLOAD_INVALID");return path;}
+ public static async Task<string> ExtractAsync(){Storage.SecureDirectory(Storage.Root);Storage.SecureDirectory(System.IO.Path.Combine(Storage.Root,"Runtime"));var setup=System.IO.Path.Combine(Storage.Root,"Setup");Storage.SecureDirectory(setup);var directory=System.IO.Path.Combine(setup,"stage-"+Guid.NewGuid().ToString("N"));Storage.SecureDirectory(directory);var path=System.IO.Path.Combine(directory,"AlleRo.Agent.exe");var payload=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("AlleRo.Agent.Payload")??throw new AgentFault("SETUP_PAYLOAD_MISSING");await using(payload){await using var file=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);await payload.CopyToAsync(file);}var result=await RunAsync(path,"version");if(result.ExitCode!=0||result.Output.Trim()!=Program.Version)throw new AgentFault("SETUP_PAYLOAD_INVALID");return path;}
  /// <summary>
  /// A missing service key passes. An existing key must have ImagePath equal to the quoted
  /// InstalledAgent followed by " service", compared case-insensitively. Anything else throws
@@ -153,11 +153,11 @@ public static class SetupEngine { public const string RegistryPath=@"SOFTWARE\Mi
   var updating=false;
   if(System.IO.File.Exists(InstalledAgent))
   {Storage.CheckFile(InstalledAgent);var old=await RunAsync(InstalledAgent,"version");if(old.ExitCode!=0)throw new AgentFault("INSTALLED_VERSION_UNKNOWN");var oldVersion=old.Output.Trim();
-   if(ParseVersion(oldVersion)>ParseVersion("0.1.0-pilot.21"))throw new AgentFault("NEWER_AGENT_INSTALLED");
+   if(ParseVersion(oldVersion)>ParseVersion(Program.Version))throw new AgentFault("NEWER_AGENT_INSTALLED");
    if(enrolled&&ParseVersion(oldVersion)<ParseVersion("0.1.0-pilot.7"))throw new AgentFault("UPDATE_REQUIRES_BASELINE");
    // Reinstalling the identical package must not consume/delete the only rollback checkpoint. Same parent is
    // still valid for a signed hotfix or for rerunning an update interrupted before the installer began.
-   if(enrolled&&(oldVersion!="0.1.0-pilot.21"||UpdateRecovery.HashFile(InstalledAgent)!=UpdateRecovery.HashFile(staged))){Updates().Prepare(staged,oldVersion,"0.1.0-pilot.21");updating=true;}}
+   if(enrolled&&(oldVersion!=Program.Version||UpdateRecovery.HashFile(InstalledAgent)!=UpdateRecovery.HashFile(staged))){Updates().Prepare(staged,oldVersion,Program.Version);updating=true;}}
   // From here on, any failure while updating triggers RestoreUpdateAsync(false) and then rethrows
   // the original fault. If the restore itself fails, UPDATE_RESTORE_FAILED replaces it.
   try{
@@ -178,7 +178,7 @@ public static class SetupEngine { public const string RegistryPath=@"SOFTWARE\Mi
   Storage.CheckFile(InstalledSetup);var self=Environment.ProcessPath??throw new AgentFault("SETUP_FAILED");if(!string.Equals(self,InstalledSetup,StringComparison.OrdinalIgnoreCase))File.Copy(self,InstalledSetup,true);
   Shortcut();
   using var key=Registry.LocalMachine.CreateSubKey(RegistryPath);
-  key.SetValue("DisplayName","AlleRo Windows Agent");key.SetValue("DisplayVersion","0.1.0-pilot.21");key.SetValue("Publisher","CalriZo LLC");
+  key.SetValue("DisplayName","AlleRo Windows Agent");key.SetValue("DisplayVersion",Program.Version);key.SetValue("Publisher","CalriZo LLC");
   key.SetValue("InstallLocation",InstallDirectory);key.SetValue("DisplayIcon",InstalledSetup);
   // The uninstall entry launches the installed Setup with --uninstall. NoModify and NoRepair hide
   // those options.

@@ -258,7 +258,7 @@ public sealed class SetupWindow : Form
             // ReadStatus can throw through CheckFile or JSON parsing; the catch below then
             // replaces the whole health text and disables properties.
             using var status = ReadStatus();
-            health.Text = $"Setup version 0.1.0-pilot.21  ·  Agent service: {AgentHealth.Service("AlleRoAgent")}  ·  Print Spooler: {AgentHealth.Service("Spooler")}\n" +
+            health.Text = $"Setup version {Program.Version}  ·  Agent service: {AgentHealth.Service("AlleRoAgent")}  ·  Print Spooler: {AgentHealth.Service("Spooler")}\n" +
                 (status is null ? "No sync result yet. Approve a printer plan in the workspace, then sync."
                 : $"Last local sync: {Field(status, "code")}  ·  Agent {Field(status, "agentVersion")}\nObserved: {Field(status, "updatedAt")}");
             var userStatus = Path.Combine(Storage.Root, "user-status.json");
@@ -336,7 +336,7 @@ public sealed class SetupWindow : Form
         {
             schemaVersion = 1,
             deviceId = configuration.DeviceId,
-            setupVersion = "0.1.0-pilot.21",
+            setupVersion = Program.Version,
             health = values
         }, new JsonSerializerOptions { WriteIndented = true }));
         message.Text = "Diagnostic report saved. It contains health fields and device ID, without document data or enrollment credentials.";
