@@ -163,7 +163,7 @@ public static class Program
         // Rewrites the service's Environment multi-string, keeping other variables but replacing
         // any DOTNET_BUNDLE_EXTRACT_BASE_DIR entry with one pointing at Runtime, so the
         // single-file bundle extracts there.
-        using(var service=Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\AlleRoAgent")){List<string>x=(service.GetValue("Environment") as string[]??Array.Empty<string>()).Where(e=>!e.StartsWith("DOTNET_BUNDLE_EXTRACT_BASE_DIR=",StringComparison.OrdinalIgnoreCase)).ToList();x.Add("DOTNET_BUNDLE_EXTRACT_BASE_DIR="+extraction);service.SetValue("Environment",x.ToArray(),RegistryValueKind.MultiString);}
+        using(var service=Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\AlleRoAgent")){List<string>environment=(service.GetValue("Environment") as string[]??Array.Empty<string>()).Where(e=>!e.StartsWith("DOTNET_BUNDLE_EXTRACT_BASE_DIR=",StringComparison.OrdinalIgnoreCase)).ToList();environment.Add("DOTNET_BUNDLE_EXTRACT_BASE_DIR="+extraction);service.SetValue("Environment",environment.ToArray(),RegistryValueKind.MultiString);}
         await Command("sc.exe","description","AlleRoAgent","AlleRo local printer configuration agent. Documents stay on the local print path.");
         // Restarts after 30 s, 60 s and 300 s, and resets the failure count after 86400 s; the
         // exit codes of description and failure are ignored.
@@ -225,7 +225,7 @@ public static class Program
             // Without Intune, deletion is always attempted; with Intune, only when the service is
             // registered. A nonzero sc delete exit aborts before the key is touched.
             bool registered=managed==null||ServiceController.GetServices().Any(service=>service.ServiceName=="AlleRoAgent");
-            if(registered)registered=await Command("sc.exe","delete","AlleRoAgent")!=0;if(registered)throw new AgentFault("SERVICE_REMOVE_FAILED");
+            if(registered&&await Command("sc.exe","delete","AlleRoAgent")!=0)throw new AgentFault("SERVICE_REMOVE_FAILED");
             string keyName=config?.KeyName??managed!.KeyName;CngProvider provider=CngProvider.MicrosoftSoftwareKeyStorageProvider;
             // Outside Intune the key must exist; under Intune a missing key is tolerated. The
             // config file is deleted in both cases.

@@ -15,7 +15,7 @@ internal static class SetupProgram {
     /// <summary>
     /// Returned only when a --managed-intune run fails with SETUP_BUSY.
     /// </summary>
-    const byte CleanupBusy = 11;
+    const byte ManagedIntuneBusy = 11;
     [STAThread]
     static int Main(string[] args) {
         if (args.Contains("--version")) {
@@ -34,12 +34,12 @@ internal static class SetupProgram {
             if (quiet) {
                 if (args.Length == 3 && args[0] == "--quiet"
                     && (args[1] == "--managed-intune" || args[1] == "--managed-intune-uninstall")) {
-                    // The task must be a hyphenated, non-empty GUID, and it is checked before the
+                    // The deployment must be a hyphenated, non-empty GUID, and it is checked before the
                     // SYSTEM account.
-                    if (!Guid.TryParseExact(args[2], "D", out var task) || task == Guid.Empty) return 2;
+                    if (!Guid.TryParseExact(args[2], "D", out var deployment) || deployment == Guid.Empty) return 2;
                     if (!Storage.LocalSystem) throw new AgentFault("INTUNE_SYSTEM_REQUIRED");
-                    if (args[1] == "--managed-intune-uninstall") SetupEngine.UninstallAsync(task).GetAwaiter().GetResult();
-                    else SetupEngine.InstallAsync(null, _ => { }, task).GetAwaiter().GetResult();
+                    if (args[1] == "--managed-intune-uninstall") SetupEngine.UninstallAsync(deployment).GetAwaiter().GetResult();
+                    else SetupEngine.InstallAsync(null, _ => { }, deployment).GetAwaiter().GetResult();
                     return 0;
                 }
                 // Any unknown flag in quiet mode exits 2 without output.
@@ -75,7 +75,7 @@ internal static class SetupProgram {
             if (quiet) Console.Error.WriteLine("AlleRo Setup: " + code);
             // Cleanup runs never show a dialog.
             if (!quiet && !args.Contains("--cleanup")) MessageBox.Show(SetupEngine.Friendly(code), "AlleRo Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return args.Contains("--managed-intune") && code == "SETUP_BUSY" ? CleanupBusy : 1;
+            return args.Contains("--managed-intune") && code == "SETUP_BUSY" ? ManagedIntuneBusy : 1;
         }
     }
 }

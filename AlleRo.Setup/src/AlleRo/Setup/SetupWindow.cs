@@ -135,9 +135,9 @@ public sealed class SetupWindow : Form
             // A failed preparation stops here, before any sync is attempted.
             if (result.ExitCode != 0) throw new Fault(SetupEngine.FaultCode(result.Output));
             message.Text = "Driver prepared. Applying the approved printer…";
-            var sync = await SetupEngine.RunAsync(SetupEngine.InstalledAgent, "sync");
+            var syncResult = await SetupEngine.RunAsync(SetupEngine.InstalledAgent, "sync");
             // Here the sync result is phrased by SyncMessage for every exit code, including 1.
-            message.Text = SetupEngine.SyncMessage(sync.ExitCode, sync.Output);
+            message.Text = SetupEngine.SyncMessage(syncResult.ExitCode, syncResult.Output);
         });
         driver.Controls.Add(prepareDriver); add(driver);
         add(Label("Documents stay on the local print path. Setup preserves your existing default printer. " +
