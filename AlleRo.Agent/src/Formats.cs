@@ -40,12 +40,12 @@ public sealed class DefaultPrinterGuard
         // Null checks come first so that the member accesses in the longer test below cannot
         // throw.
         if (recovery.Marker==null||recovery.QueueName==null||recovery.Users==null||recovery.Users.Any(x=>x==null||x.Value==null)) throw new AgentFault("DEFAULT_RESTORE_FAILED");
-        var parts=recovery.Marker.Split(':');var rename=recovery.Rename; Guid g;
+        var parts=recovery.Marker.Split(':');var rename=recovery.Rename;
         // Schema 1 must carry no Rename and schema 2 must carry one. The marker must be AlleRo
         // followed by two GUIDs, separated by colons. At most 64 users with distinct SIDs are
         // allowed, names must be 1 to 1024 non-control characters, and AutomaticMode must be null,
         // 0 or 1.
-        if (!(recovery.SchemaVersion==1&&recovery.Rename==null||recovery.SchemaVersion==2&&recovery.Rename!=null)||recovery.Users==null||recovery.Users.Length>64||!QueueNames.Valid(recovery.QueueName)||parts.Length!=3||parts[0]!="AlleRo"||!Guid.TryParse(parts[1],out g)||!Guid.TryParse(parts[2],out g)||recovery.Users.Select(x=>x.Sid).Distinct(StringComparer.Ordinal).Count()!=recovery.Users.Length||recovery.Users.Any(x=>!UserSid(x.Sid)||x.Value==null||x.Value.Name==null||x.Value.Name.Length<=0||x.Value.Name.Length>1024||x.Value.Name.Any(char.IsControl)||x.Value.AutomaticMode is not(null or 0 or 1))) throw new AgentFault("DEFAULT_RESTORE_FAILED");
+        if (!(recovery.SchemaVersion==1&&recovery.Rename==null||recovery.SchemaVersion==2&&recovery.Rename!=null)||recovery.Users==null||recovery.Users.Length>64||!QueueNames.Valid(recovery.QueueName)||parts.Length!=3||parts[0]!="AlleRo"||!Guid.TryParse(parts[1],out _)||!Guid.TryParse(parts[2],out _)||recovery.Users.Select(x=>x.Sid).Distinct(StringComparer.Ordinal).Count()!=recovery.Users.Length||recovery.Users.Any(x=>!UserSid(x.Sid)||x.Value==null||x.Value.Name==null||x.Value.Name.Length<=0||x.Value.Name.Length>1024||x.Value.Name.Any(char.IsControl)||x.Value.AutomaticMode is not(null or 0 or 1))) throw new AgentFault("DEFAULT_RESTORE_FAILED");
         // The rename source must differ from the target queue ignoring case, because Restore maps
         // the source name onto the target.
         if (rename!=null&&(!QueueNames.Valid(rename.QueueName)||string.Equals(rename.QueueName,recovery.QueueName,StringComparison.OrdinalIgnoreCase)||new[]{rename.DriverName,rename.PortName}.Any(x=>string.IsNullOrWhiteSpace(x)||x.Length>1024||x.Any(char.IsControl))||rename.Duplex is not("OneSided"or"TwoSidedLongEdge"or"TwoSidedShortEdge"))) throw new AgentFault("DEFAULT_RESTORE_FAILED");
@@ -217,9 +217,8 @@ public static class DriverPackages
    }
    // Every entry is checked before any file is written.
    if(entries.Count==0)throw new AgentFault("DRIVER_PACKAGE_INVALID");
-   foreach(var item in entries)
+   foreach(var (entry,destination) in entries)
    {
-    ZipArchiveEntry entry=item.Entry;string destination=item.Destination;
     if(entry.FullName.EndsWith('/')){Directory.CreateDirectory(destination);continue;}
     Directory.CreateDirectory(Path.GetDirectoryName(destination)!);using var output=entry.Open();using var file=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None);
     // Actual decompressed bytes must equal the declared length in both directions, so the limits

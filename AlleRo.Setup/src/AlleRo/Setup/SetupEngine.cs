@@ -168,7 +168,7 @@ public static class SetupEngine { public const string RegistryPath=@"SOFTWARE\Mi
   var install=await RunAsync(staged,managedDeployment is not null?"install-managed-intune-service":"install",enrolled||managedDeployment is not null?null:code!.Trim());
   if(install.ExitCode!=0)throw new AgentFault(FaultCode(install.Output));
   if(managedDeployment is null&&!System.IO.File.Exists(Storage.ConfigPath))throw new AgentFault("ENROLLMENT_NOT_SAVED");
-  if(configHash is not null&&!System.MemoryExtensions.SequenceEqual<byte>(SHA256.HashData(await System.IO.File.ReadAllBytesAsync(Storage.ConfigPath)),configHash))throw new AgentFault("ENROLLMENT_CHANGED");
+  if(configHash is not null&&!SHA256.HashData(await System.IO.File.ReadAllBytesAsync(Storage.ConfigPath)).AsSpan().SequenceEqual(configHash))throw new AgentFault("ENROLLMENT_CHANGED");
   // WaitForStatus throws if the service is not Running within 15 seconds, which sends control to
   // the restore path.
   using(var service=new ServiceController("AlleRoAgent"))service.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(15));
